@@ -395,11 +395,11 @@ namespace PairingTrayApp.Communication.WebSockets
                 return dict;
 
             var query = path.Split('?')[1];
-            var pairs = query.Split('&', StringSplitOptions.RemoveEmptyEntries);
+            var pairs = query.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries);
 
             foreach (var p in pairs)
             {
-                var kv = p.Split('=', 2);
+                var kv = p.Split(new[] { '=' }, 2);
                 if (kv.Length != 2) continue;
 
                 var key = Uri.UnescapeDataString(kv[0]);
