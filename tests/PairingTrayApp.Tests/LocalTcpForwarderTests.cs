@@ -39,7 +39,7 @@ namespace PairingTrayApp.Tests
         }
 
         // A local program on 127.0.0.1 that reads one line and, once answer is done, replies
-        private static (LocalTcpForwarder, Task<string?>) LocalProgram(string reply, Task answer)
+        internal static (LocalTcpForwarder, Task<string?>) LocalProgram(string reply, Task answer)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using PairingTrayApp.Communication.LocalSockets;
 using PairingTrayApp.Communication.WebSockets;
 using PairingTrayApp.Network;
 using PairingTrayApp.Settings;
@@ -67,17 +66,13 @@ namespace PairingTrayApp.Tests
         [Fact]
         public async Task Relay_DataIsAckedAndForwardedAsOneLine_OtherTextIsInvalid()
         {
-            var receiver = new TcpListener(IPAddress.Loopback, 0);
-            receiver.Start();
-            var forwarder = new LocalTcpForwarder("127.0.0.1", ((IPEndPoint)receiver.LocalEndpoint).Port);
+            var (forwarder, received) = LocalTcpForwarderTests.LocalProgram("OK", Task.CompletedTask);
             _service.OnMessageReceived += async msg => await forwarder.TryForwardWaitOkAsync(msg);
 
             var phone = await Pair("phone1");
             await Send(phone, "DATA|42;7");
             Assert.Equal("ACK", await Receive(phone));
-            using (var client = await receiver.AcceptTcpClientAsync())
-                Assert.Equal("DATA|42;7", new StreamReader(client.GetStream()).ReadLine());
-            receiver.Stop();
+            Assert.Equal("DATA|42;7", await received);
 
             await Send(phone, "hello");
             Assert.Equal("Invalid message", await Receive(phone));
