@@ -13,7 +13,6 @@ namespace PairingTrayApp.Communication.LocalSockets
         private readonly string _host;
         private readonly int _port;
         private readonly int _timeoutMs;
-        private readonly string _appFolder;
         private readonly SemaphoreSlim _gate = new(1, 1);
 
         public LocalTcpForwarder(string host = "127.0.0.1", int port = 5152, int timeoutMs = 5000)
@@ -142,8 +141,5 @@ namespace PairingTrayApp.Communication.LocalSockets
             return string.Equals(resp, "OK", StringComparison.OrdinalIgnoreCase);
 
         }
-
-
-        private static readonly object _logLock = new();
     }
 }

@@ -453,7 +453,5 @@ namespace PairingTrayApp.Communication.WebSockets
 
             AppLog.Info("WEBSOCKET SERVER STOPPED.", "WebSocketService.cs");
         }
-
-        private static readonly object _logLock = new();
     }
 }
