@@ -280,7 +280,7 @@ namespace PairingTrayApp.Communication.WebSockets
                 {
                     AppLog.Info("📩 Received from Android: " + msg, "WebSocketService.cs");
 
-                    if ((msg.StartsWith(StaticDetails.dataStartingPattern) || msg.StartsWith(StaticDetails.dataStartingPattern)))
+                    if (msg.StartsWith(StaticDetails.dataStartingPattern))
                     {
                         // Forward to TCP
                         OnMessageReceived?.Invoke(msg);
