@@ -13,7 +13,7 @@ namespace PairingTrayApp.Communication.WebSockets
 {
     public class WebSocketService
     {
-        private WebSocketServer _server;
+        private WebSocketServer? _server;
 
         public string Token { get; private set; } = Guid.NewGuid().ToString();
 
@@ -106,7 +106,7 @@ namespace PairingTrayApp.Communication.WebSockets
         public void Start()
         {
             var s = SettingsService.LoadOrCreate();
-            int port = (s?.WebSocketPort ?? 5150);
+            int port = s.WebSocketPort;
 
             string currentIp = LocalIpAddress.GetLocalIPAddress();
 
