@@ -121,7 +121,7 @@ namespace PairingTrayApp.Tests
         [Fact]
         public void Start_AppendsIpHistoryOnlyWhenTheIpChanged()
         {
-            var history = Path.Combine(Path.Combine(@"C:\Users\Public\", "NorsaLor"), "PairingTrayApp", "ip_history.txt");
+            var history = Path.Combine(@"C:\Users\Public\", "NorsaLor", "PairingTrayApp", "ip_history.txt");
             File.AppendAllText(history, "previous | 2026-01-01 00:00:00" + Environment.NewLine);
             _service.Stop();
             for (var i = 0; i < 2; i++)
